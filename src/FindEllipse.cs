@@ -124,7 +124,7 @@ namespace ZenviNo
                         {
                             // The linked output may be either a list of poses or a single pose; a
                             // failed list cast falls through to the catch below, which reads it as
-                            // one XYU. Only the first pose of a list is used.
+                            // a list of one XYU. Only the first pose of a list is used.
                             this.L_result0 = (List<XYU>)sender1;
                             if (this.L_result0.Count > 0)
                             {
@@ -136,6 +136,7 @@ namespace ZenviNo
                         catch
                         {
                             this.L_result1 = (XYU)sender1;
+                            this.L_result0 = new List<XYU> { this.L_result1 };
                             point1.Point.X = this.L_result1.Point.X;
                             point1.Point.Y = this.L_result1.Point.Y;
                             point1.U = this.L_result1.U;
@@ -578,7 +579,7 @@ namespace ZenviNo
                                 HXLD xl = new HXLD(x);//转换为其他格式
                                 List<HXLD> hXLDs = new List<HXLD>();
                                 hXLDs.Add(xl);
-                                this.AddOutPutParam("卡尺点", DataType.HXLD.ToString(), hXLDs);
+                                this.AddOutPutParam("结果椭圆心", DataType.HXLD.ToString(), hXLDs);
                                 if (Runtool)
                                 {
                                     UI_FindElipse.Instance.hWindow_Final1.DispObj(x, jobName == "查找大圆" ? "red" : "green");
@@ -606,7 +607,7 @@ namespace ZenviNo
                             HXLD xl2 = new HXLD(hXLDCont2);
                             List<HXLD> hXLDs2 = new List<HXLD>();
                             hXLDs2.Add(xl2);
-                            this.AddOutPutParam("结果椭圆心", DataType.HXLD.ToString(), hXLDs2);
+                            this.AddOutPutParam("卡尺点", DataType.HXLD.ToString(), hXLDs2);
                             if (Runtool)
                             {
                                 UI_FindElipse.Instance.hWindow_Final1.DispObj(hXLDCont2, "orange");
@@ -753,6 +754,10 @@ namespace ZenviNo
                             col[p] = (float)points[p].col;
                             arrPoint.Add(point);
                         }
+                        HXLDCont keptContour = new HXLDCont();
+                        keptContour.GenContourPolygonXld(new HTuple(row), new HTuple(col));
+                        keptContour.FitEllipseContourXld("fitzgibbon", -1, 0, 0, 200, 3, 2, out HTuple keptRow, out HTuple keptCol, out HTuple keptPhi, out HTuple keptRadius1, out HTuple keptRadius2, out HTuple startPhi, out HTuple endPhi, out HTuple pointOrder);
+                        ellipses.Add(new Ellipse { X = keptRow, Y = keptCol, Phi = keptPhi, R1 = keptRadius1, R2 = keptRadius2 });
                         if (this.displayCircle)
                         {
                             if (Runtool)
@@ -804,8 +809,8 @@ namespace ZenviNo
                             // the fit; these are drawn as rejected.
                             for (int p = points.Count - this.ignoreNum; p < points.Count; p++)
                             {
-                                badRow[p] = points[p].row;
-                                badCol[p] = points[p].col;
+                                badRow[p - points.Count + this.ignoreNum] = points[p].row;
+                                badCol[p - points.Count + this.ignoreNum] = points[p].col;
                             }
 
                             hXLDCont.GenCrossContourXld(badRow, badCol, (Row2_image - Row1_image) / 90.0 + 1, 0);
