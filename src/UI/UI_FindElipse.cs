@@ -133,6 +133,13 @@ namespace ZenviNo.UI
             get { return (double)base.Value; }
             set { base.Value = (decimal)value; }
         }
+
+        /// <summary>A typed value counts once the box is left, as after Enter.</summary>
+        protected override void OnLeave(EventArgs e)
+        {
+            this.ValidateEditText();
+            base.OnLeave(e);
+        }
     }
 
     /// <summary>A box that shows a result.</summary>
