@@ -91,7 +91,8 @@ namespace ZenviNo.UI
 
         private void ShowImage()
         {
-            HImage image = this.Job.GeOutPutParamByName(this.Job.GetoneImage(), DataType.HImage) as HImage;
+            Cthread job = this.Job;
+            HImage image = job.GeOutPutParamByName(job.GetoneImage(), DataType.HImage) as HImage;
             if (image != null) this.hwc_imageWindow.HobjectToHimage(image);
         }
 
