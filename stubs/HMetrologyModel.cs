@@ -136,8 +136,8 @@ namespace HalconDotNet
         /// <summary>The approximate distance of a point from an ellipse (row, col, phi, r1, r2).</summary>
         internal static double Distance(double[] e, double row, double col)
         {
-            double dr = row - e[0], dc = col - e[1], sin = Math.Sin(e[2]), cos = Math.Cos(e[2]);
-            double u = -dr * sin + dc * cos, v = dr * cos + dc * sin;
+            double[] along = HRegion.AlongRadii(row - e[0], col - e[1], e[2]);
+            double u = along[0], v = along[1];
             double level = u * u / (e[3] * e[3]) + v * v / (e[4] * e[4]) - 1;
             return Math.Abs(level) / (2 * Math.Sqrt(Math.Pow(u / (e[3] * e[3]), 2) + Math.Pow(v / (e[4] * e[4]), 2)));
         }

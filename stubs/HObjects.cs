@@ -160,8 +160,14 @@ namespace HalconDotNet
 
         internal static bool InEllipse(double dr, double dc, double phi, double radius1, double radius2)
         {
-            double a = -dr * Math.Sin(phi) + dc * Math.Cos(phi), b = dr * Math.Cos(phi) + dc * Math.Sin(phi);
-            return a * a / (radius1 * radius1) + b * b / (radius2 * radius2) <= 1;
+            double[] a = AlongRadii(dr, dc, phi);
+            return a[0] * a[0] / (radius1 * radius1) + a[1] * a[1] / (radius2 * radius2) <= 1;
+        }
+
+        /// <summary>An offset (rows, cols) from an ellipse's centre, along its first and second radius.</summary>
+        internal static double[] AlongRadii(double dr, double dc, double phi)
+        {
+            return new[] { -dr * Math.Sin(phi) + dc * Math.Cos(phi), dr * Math.Cos(phi) + dc * Math.Sin(phi) };
         }
 
         internal bool Contains(int row, int col) => Row(row).Any(run => col >= run[1] && col <= run[2]);

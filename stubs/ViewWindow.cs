@@ -103,9 +103,9 @@ namespace ViewWindow.Model
             }
             else if (dragged != null && e.Button == MouseButtons.Right)
             {
-                double dr = point[0] - dragged.row, dc = point[1] - dragged.col, sin = Math.Sin(dragged.phi), cos = Math.Cos(dragged.phi);
-                dragged.radius1 = Math.Max(1, Math.Abs(-dr * sin + dc * cos));
-                dragged.radius2 = Math.Max(1, Math.Abs(dr * cos + dc * sin));
+                double[] along = HRegion.AlongRadii(point[0] - dragged.row, point[1] - dragged.col, dragged.phi);
+                dragged.radius1 = Math.Max(1, Math.Abs(along[0]));
+                dragged.radius2 = Math.Max(1, Math.Abs(along[1]));
             }
             Invalidate();
             base.OnMouseMove(e);
