@@ -355,7 +355,7 @@ namespace ZenviNo
                 hMetrologyModel.SetMetrologyObjectParam("all", "measure_length2", caliperWidth); //长度2
                 hMetrologyModel.SetMetrologyObjectParam("all", "measure_threshold", threshold);//对比度
                 hMetrologyModel.SetMetrologyObjectParam("all", "measure_select", this.edgeSelect);//选取
-                if (this.final_region != null)
+                if (this.final_region != null && this.final_region.IsInitialized())
                 {
                     HImage ho_ImageReduced;
                     HTuple width2, height2;
@@ -503,7 +503,7 @@ namespace ZenviNo
                     hMetrologyModel.SetMetrologyObjectParam("all", "measure_threshold", threshold);
                     hMetrologyModel.SetMetrologyObjectParam("all", "measure_select", this.edgeSelect);
                     hMetrologyModel.SetMetrologyObjectParam("all", "min_score", this.minScore);
-                    if (this.final_region != null)
+                    if (this.final_region != null && this.final_region.IsInitialized())
                     {
                         HImage ho_ImageReduced;
                         HTuple width3, height3;
