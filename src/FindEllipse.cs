@@ -366,9 +366,6 @@ namespace ZenviNo
                     // the drawn mask are not measured.
                     hRegion = hRegion.Difference(final_region);
                     ho_ImageReduced = Image.ReduceDomain(hRegion);
-
-                    // CropDomain cuts the image down to the bounding box of the remaining domain.
-                    ho_ImageReduced = ho_ImageReduced.CropDomain();
                     hMetrologyModel.ApplyMetrologyModel(ho_ImageReduced);
                 }
                 else
@@ -512,8 +509,6 @@ namespace ZenviNo
                         hRegion.GenRectangle1(0, 0, height3, width3);
                         hRegion = hRegion.Difference(final_region);
                         ho_ImageReduced = Image.ReduceDomain(hRegion);
-
-                        ho_ImageReduced = ho_ImageReduced.CropDomain();
                         hMetrologyModel.ApplyMetrologyModel(ho_ImageReduced);
                     }
                     else

@@ -54,17 +54,6 @@ namespace HalconDotNet
 
         public HImage ReduceDomain(HRegion region) => new HImage(width, height, gray, region);
 
-        /// <summary>Cuts the image to its domain's bounding box; the domain is kept.</summary>
-        public HImage CropDomain()
-        {
-            int[] box = domain == null ? new[] { 0, 0, height - 1, width - 1 } : domain.Box();
-            int top = Math.Max(box[0], 0), left = Math.Max(box[1], 0);
-            int rows = Math.Min(box[2], height - 1) - top + 1, cols = Math.Min(box[3], width - 1) - left + 1;
-            byte[] cut = new byte[rows * cols];
-            for (int r = 0; r < rows; r++) Array.Copy(gray, (top + r) * width + left, cut, r * cols, cols);
-            return new HImage(cols, rows, cut, domain?.Moved(-top, -left));
-        }
-
         /// <summary>Whether a point can be interpolated: inside the image and its domain.</summary>
         internal bool Inside(double row, double col)
         {
@@ -178,11 +167,6 @@ namespace HalconDotNet
             List<int[]> found;
             return byRow.TryGetValue(row, out found) ? found : new List<int[]>();
         }
-
-        /// <summary>The bounding box: first row, first column, last row, last column.</summary>
-        internal int[] Box() => new[] { runs.Min(r => r[0]), runs.Min(r => r[1]), runs.Max(r => r[0]), runs.Max(r => r[2]) };
-
-        internal HRegion Moved(int rows, int cols) => new HRegion { runs = runs?.Select(r => new[] { r[0] + rows, r[1] + cols, r[2] + cols }).ToList() };
     }
 
     /// <summary>Contours, each a polyline of row, column pairs.</summary>

@@ -150,6 +150,12 @@ namespace Tests
             Assert.True(tool.final_region.IsInitialized());
             Assert.True(tool.ExeModule());
             Assert.Empty(tool.circleCenter);
+
+            // A mask along the whole left border moves nothing.
+            tool.final_region = new HRegion();
+            tool.final_region.GenRectangle1(0, 0, 600, 9);
+            Assert.True(tool.ExeModule());
+            Assert.InRange(tool.circleresult[1], 202, 204);
         }
 
         private static void Mouse(Control control, string name, int x, int y)
