@@ -479,6 +479,7 @@ namespace ZenviNo
                     newExpectCircleRadius2.Add((HTuple)this.L_regions[0].getModelData()[4].D);
                 }
                 this.circleCenter.Clear();
+                this.circleresult.Clear();
                 List<Ellipse> ellipses = new List<Ellipse>();
                 for (int i = 0; i < this.newExpectCircleCol.Count; i++)
                 {
@@ -538,8 +539,8 @@ namespace ZenviNo
                     }
                     HXLDCont modelContours = new HXLDCont();
                     // For an ellipse, "all_param" returns row, column, phi, radius1, radius2.
-                    // Fewer than five values means no ellipse was fitted, and the result values
-                    // are then left unchanged.
+                    // Fewer than five values means no ellipse was fitted, and no result values
+                    // are then published.
                     HTuple results = hMetrologyModel.GetMetrologyObjectResult("all", "all", "result_type", "all_param");
                     modelContours = hMetrologyModel.GetMetrologyObjectResultContour("all", "all", 1.5);
                     // With ignoreNum at 0 the fitted ellipse is used as it is. Otherwise the

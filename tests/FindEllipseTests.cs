@@ -114,6 +114,11 @@ namespace Tests
             Assert.Equal(30, ((List<HXLD>)Output("椭圆测量1.卡尺点"))[0].lines.Count);
             Assert.Single(((List<HXLD>)Output("椭圆测量1.结果椭圆心"))[0].lines);
             Assert.False(tool.Runtool);
+
+            // A run that fits nothing keeps no values of the run before.
+            tool.L_regions[0].col += 400;
+            Assert.True(tool.ExeModule());
+            Assert.Empty(tool.circleresult);
         }
 
         [Fact]
