@@ -355,6 +355,7 @@ namespace ZenviNo
                 hMetrologyModel.SetMetrologyObjectParam("all", "measure_length2", caliperWidth); //长度2
                 hMetrologyModel.SetMetrologyObjectParam("all", "measure_threshold", threshold);//对比度
                 hMetrologyModel.SetMetrologyObjectParam("all", "measure_select", this.edgeSelect);//选取
+                hMetrologyModel.SetMetrologyObjectParam("all", "min_score", this.minScore);//卡尺分数
                 if (this.final_region != null && this.final_region.IsInitialized())
                 {
                     HImage ho_ImageReduced;
@@ -495,6 +496,7 @@ namespace ZenviNo
                         , newExpectCircleRadius1[0], newExpectCircleRadius2[0], this.ringRadiusLength, this.caliperWidth, 1, 30, new HTuple(), new HTuple());
 
                     hMetrologyModel.SetMetrologyObjectParam("all", "measure_transition", polarity);
+                    hMetrologyModel.SetMetrologyObjectParam("all", "max_num_iterations", iterations);
                     hMetrologyModel.SetMetrologyObjectParam("all", "num_measures", cliperNum);
                     hMetrologyModel.SetMetrologyObjectParam("all", "measure_length1", ringRadiusLength);
                     hMetrologyModel.SetMetrologyObjectParam("all", "measure_length2", caliperWidth);

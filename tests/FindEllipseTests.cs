@@ -97,6 +97,12 @@ namespace Tests
             Assert.Equal(12, tool.cliperNum);
             Assert.Equal(12, Shown(UI_FindElipse.Instance.hWindow_Final1, Color.Blue).Single().Key.lines.Count);
             Assert.Single(Shown(UI_FindElipse.Instance.hWindow_Final1, Color.Green));
+
+            // Half the calipers miss an ellipse moved by 40 columns: the preview keeps the tool's 卡尺分数.
+            Solution.jobs[0].SetOutPut("图像", DataType.HImage.ToString(), new HImage(Picture(0, 40)));
+            tool.GetImage();
+            UI_FindElipse.Instance.tbx_caliperNum.Value = 30;
+            Assert.NotEmpty(Shown(UI_FindElipse.Instance.hWindow_Final1, Color.Green).Single().Key.lines);
         }
 
         [Fact]
@@ -133,6 +139,15 @@ namespace Tests
             Assert.Contains(red, cross => Math.Abs(cross[4] - 150) < 3 && Math.Abs(cross[5] - 90) < 3);
             // The first fit and the refit of the kept points.
             Assert.Equal(2, Shown(UI_FindElipse.Instance.hWindow_Final1, Color.Green).Count(s => s.Key.lines[0].Length > 100));
+
+            // 迭代次数 bounds the robust fit's samples: the first one holds a stray edge.
+            tool.ignoreNum = 0;
+            tool.iterations = 1;
+            Assert.True(tool.ExeModule());
+            Assert.NotInRange(tool.circleresult[3], 94, 96);
+            tool.iterations = 50;
+            Assert.True(tool.ExeModule());
+            Assert.InRange(tool.circleresult[3], 94, 96);
         }
 
         [Fact]
