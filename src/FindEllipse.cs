@@ -709,13 +709,13 @@ namespace ZenviNo
 
                         this.contours = hMetrologyModel.GetMetrologyObjectMeasures("all", "all", out HTuple rows, out HTuple cols);
 
-                        List<ttt> points = new List<ttt>();
+                        List<EdgePoint> points = new List<EdgePoint>();
                         for (int j = 0; j < rows.TupleLength(); j++)
                         {
                             // DistancePc gives the shortest distance from each edge point to the
                             // fitted contour; that distance is the ranking key.
                             HOperatorSet.DistancePc(modelContours, rows[j], cols[j], out HTuple distance, out HTuple distance2);
-                            ttt point = new ttt();
+                            EdgePoint point = new EdgePoint();
                             point.row = (double)rows[j];
                             point.col = (double)cols[j];
                             point.distance = distance.D;
@@ -731,7 +731,7 @@ namespace ZenviNo
                             {
                                 if (points[s].distance > points[z].distance)
                                 {
-                                    ttt tmp = points[s];
+                                    EdgePoint tmp = points[s];
                                     points[s] = points[z];
                                     points[z] = tmp;
                                 }

@@ -10,7 +10,7 @@ using ZenviNo.UI;
 namespace ZenviNo
 {
     /// <summary>An edge point and its distance from the fitted ellipse.</summary>
-    public class ttt
+    public class EdgePoint
     {
         public double row;
         public double col;
