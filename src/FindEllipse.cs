@@ -68,7 +68,7 @@ namespace ZenviNo
         {
             // Needs a job node to be selected in the tool tree; its first image output becomes the
             // default image link.
-            this.Linkstring = Cthread.FindJobByName(UI_Tool.M_instance.jobView.SelectedNode.Text).GetoneImage();
+            this.Linkstring = Cthread.FindJobByName(UI_Tool.M_instance.jobView.SelectedNode.Text).GetFirstImageName();
             UI_FindElipse.Instance.linkControls1.Text = Linkstring;
             this.GetImage();
             if (this.Image != null)
@@ -100,16 +100,16 @@ namespace ZenviNo
             {
                 if (this.unitCell == null)
                 {
-                    this.unitCell = this.GetJoeName();
+                    this.unitCell = this.GetJob();
                 }
                 if (Linkstring != null)
                 {
-                    this.sender = this.unitCell.GeOutPutParamByName(Linkstring, UI_FindElipse.Instance.linkControls1.DataType);
+                    this.sender = this.unitCell.GetOutPutParamByName(Linkstring, UI_FindElipse.Instance.linkControls1.DataType);
                     this.Image = (HImage)sender;
                 }
                 if (Linkstring0 != null)
                 {
-                    this.sender1 = this.unitCell.GeOutPutParamByName(Linkstring0, UI_FindElipse.Instance.linkControls2.DataType);
+                    this.sender1 = this.unitCell.GetOutPutParamByName(Linkstring0, UI_FindElipse.Instance.linkControls2.DataType);
                     // A link that no longer resolves is dropped and its text cleared, so later
                     // calls stop looking it up.
                     if(sender1 == null)
@@ -527,7 +527,7 @@ namespace ZenviNo
                         }
                         else
                         {
-                            if (Solution.starfrom)
+                            if (Solution.mainFormShown)
                             {
 
                                if(!Operatoolrun)
@@ -584,7 +584,7 @@ namespace ZenviNo
                                 }
                                 else
                                 {
-                                    if (Solution.starfrom)
+                                    if (Solution.mainFormShown)
                                     {
                                         if (!Operatoolrun)
                                         {
@@ -612,7 +612,7 @@ namespace ZenviNo
                             }
                             else
                             {
-                                if (Solution.starfrom)
+                                if (Solution.mainFormShown)
                                 {
                                     if (!Operatoolrun)
                                     {
@@ -633,7 +633,7 @@ namespace ZenviNo
                             }
                             else
                             {
-                                if (Solution.starfrom)
+                                if (Solution.mainFormShown)
                                 {
                                     if (!Operatoolrun)
                                     {
@@ -680,7 +680,7 @@ namespace ZenviNo
 
                                 HOperatorSet.GetPart(GetImageWindowControl().hwc_imageWindow.getHWindowControl().HalconWindow, out HTuple Row1_image, out HTuple Column1_image, out HTuple Row2_image, out HTuple Column2_image);
                                 outCircleCenter.GenCrossContourXld(point.X, point.Y, (Row2_image - Row1_image) / 90.0 + 1, 0);//生成十字
-                                if (Solution.starfrom)
+                                if (Solution.mainFormShown)
                                 {
                                     if (!Operatoolrun)
                                     {
@@ -818,7 +818,7 @@ namespace ZenviNo
                             }
                             else
                             {
-                                if (Solution.starfrom)
+                                if (Solution.mainFormShown)
                                 {
                                     if (!Operatoolrun)
                                     {

@@ -56,7 +56,7 @@ namespace ZenviNo
             if (UI_FindElipse.Instance == null) new UI_FindElipse();
             UI_Tool main = new UI_Tool();
             main.jobView.SelectedNode = main.jobView.Nodes[0];
-            Solution.starfrom = true;
+            Solution.mainFormShown = true;
             return main;
         }
     }

@@ -25,7 +25,7 @@ namespace Kintai.VisionCore
             this.jobName = UI_Tool.M_instance.jobView.SelectedNode.Text;
             string name = this.GetType().GetCustomAttribute<DisplayNameAttribute>().DisplayName;
             int number = 1;
-            while (this.GetJoeName().tools.Exists(t => t.ModuleParam.ModuleName == name + number)) number++;
+            while (this.GetJob().tools.Exists(t => t.ModuleParam.ModuleName == name + number)) number++;
             this.ModuleParam.ModuleName = name + number;
             this.ModuleParam.tooltype = name;
         }
@@ -34,10 +34,10 @@ namespace Kintai.VisionCore
 
         public void AddOutPutParam(string name, string type, object value)
         {
-            this.GetJoeName().SetOutPut(this.ModuleParam.ModuleName + "." + name, type, value);
+            this.GetJob().SetOutPut(this.ModuleParam.ModuleName + "." + name, type, value);
         }
 
-        public Cthread GetJoeName() => Cthread.FindJobByName(this.jobName);
+        public Cthread GetJob() => Cthread.FindJobByName(this.jobName);
 
         public UI_Tool GetImageWindowControl() => UI_Tool.M_instance;
     }
@@ -84,9 +84,9 @@ namespace Kintai.VisionCore
         public static Cthread FindJobByName(string name) => Solution.jobs.Find(j => j.jobName == name);
 
         /// <summary>The name of the job's first image output, or null.</summary>
-        public string GetoneImage() => this.outputs.Find(o => o.Type == DataType.HImage.ToString())?.Name;
+        public string GetFirstImageName() => this.outputs.Find(o => o.Type == DataType.HImage.ToString())?.Name;
 
-        public object GeOutPutParamByName(string name, DataType type) => this.outputs.Find(o => o.Name == name && o.Type == type.ToString())?.Value;
+        public object GetOutPutParamByName(string name, DataType type) => this.outputs.Find(o => o.Name == name && o.Type == type.ToString())?.Value;
 
         public void SetOutPut(string name, string type, object value)
         {
@@ -109,7 +109,7 @@ namespace Kintai.VisionCore
     {
         public static List<Cthread> jobs = new List<Cthread>();
         /// <summary>True once the main window shows; tools then draw their results in it.</summary>
-        public static bool starfrom;
+        public static bool mainFormShown;
 
         public static void SaveTools(Cthread job, string fileName)
         {

@@ -92,7 +92,7 @@ namespace ZenviNo.UI
         private void ShowImage()
         {
             Cthread job = this.Job;
-            HImage image = job.GeOutPutParamByName(job.GetoneImage(), DataType.HImage) as HImage;
+            HImage image = job.GetOutPutParamByName(job.GetFirstImageName(), DataType.HImage) as HImage;
             if (image != null) this.hwc_imageWindow.HobjectToHimage(image);
         }
 
