@@ -163,7 +163,7 @@ namespace ZenviNo
         /// Makes the current reference pose the new template, so the drawn outline counts as being
         /// at zero offset from now on.
         /// </summary>
-        internal void DataUp()
+        internal void SetTemplate()
         {
             if(this.L_result0.Count != 0)
             {
@@ -175,7 +175,7 @@ namespace ZenviNo
                 templatePose.Add(point);
             }
         }
-        internal void LoadFrom()
+        internal void LoadForm()
         {
             try
             {
@@ -225,7 +225,7 @@ namespace ZenviNo
                     }
                     this.ShowContour(false,false);
                 }
-                // Same as DataUp: once the outline has been redrawn at its shifted place, the
+                // Same as SetTemplate: once the outline has been redrawn at its shifted place, the
                 // current reference becomes the template so the shift is not applied twice.
                 if(this.L_result0.Count != 0)
                 {
@@ -410,7 +410,7 @@ namespace ZenviNo
         /// Lets the user paint the mask region that is cut out of the image before measuring. An
         /// uninitialized region is replaced with a new one first.
         /// </summary>
-        internal void Drawregionm()
+        internal void DrawMask()
         {
             try
             {

@@ -201,7 +201,7 @@ namespace Tests
             job.SetOutPut("位姿", DataType.XYU.ToString(), pose(100, 100));
             tool.Linkstring0 = "位姿";
             tool.GetImage();
-            tool.DataUp();
+            tool.SetTemplate();
             job.SetOutPut("图像", DataType.HImage.ToString(), new HImage(Picture(40, 60)));
             job.SetOutPut("位姿", DataType.XYU.ToString(), pose(140, 160));
             Assert.True(tool.ExeModule());
@@ -230,7 +230,7 @@ namespace Tests
             tool.final_region.GenCircle(152, 298, 12);
             tool.Linkstring0 = "位姿";
             tool.GetImage();
-            tool.DataUp();
+            tool.SetTemplate();
             Assert.True(tool.ExeModule());
             List<double> before = tool.circleresult.ToList();
             Solution.SaveTools(Solution.jobs[0], file);

@@ -58,10 +58,10 @@ namespace ZenviNo.UI
             });
             this.AddButton("绘制掩膜", () =>
             {
-                this.tool.Drawregionm();
+                this.tool.DrawMask();
                 this.tool.ShowContour(true);
             });
-            this.AddButton("设为模板", () => this.tool.DataUp());
+            this.AddButton("设为模板", () => this.tool.SetTemplate());
             this.cNumeric1 = this.Add("圆心X", new CNumeric());
             this.cNumeric2 = this.Add("圆心Y", new CNumeric());
             this.cNumeric3 = this.Add("角度", new CNumeric());

@@ -86,7 +86,7 @@ namespace ZenviNo.UI
             editor.linkControls2.Text = tool.Linkstring0;
             editor.Show();
             tool.GetImage();
-            tool.LoadFrom();
+            tool.LoadForm();
         }
 
         private void ShowImage()
