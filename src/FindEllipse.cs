@@ -69,7 +69,7 @@ namespace ZenviNo
             // Needs a job node to be selected in the tool tree; its first image output becomes the
             // default image link.
             this.Linkstring = Cthread.FindJobByName(UI_Tool.M_instance.jobView.SelectedNode.Text).GetFirstImageName();
-            UI_FindElipse.Instance.linkControls1.Text = Linkstring;
+            UI_FindElipse.Instance.linkControl_image.Text = Linkstring;
             this.GetImage();
             if (this.Image != null)
             {
@@ -104,19 +104,19 @@ namespace ZenviNo
                 }
                 if (Linkstring != null)
                 {
-                    this.sender = this.unitCell.GetOutPutParamByName(Linkstring, UI_FindElipse.Instance.linkControls1.DataType);
+                    this.sender = this.unitCell.GetOutPutParamByName(Linkstring, UI_FindElipse.Instance.linkControl_image.DataType);
                     this.Image = (HImage)sender;
                 }
                 if (Linkstring0 != null)
                 {
-                    this.sender1 = this.unitCell.GetOutPutParamByName(Linkstring0, UI_FindElipse.Instance.linkControls2.DataType);
+                    this.sender1 = this.unitCell.GetOutPutParamByName(Linkstring0, UI_FindElipse.Instance.linkControl_pose.DataType);
                     // A link that no longer resolves is dropped and its text cleared, so later
                     // calls stop looking it up.
                     if(sender1 == null)
                     {
                         UI_Out.M_instance.Output("链接模块不存在",Color.Red);
                         Linkstring0 = null;
-                        UI_FindElipse.Instance.linkControls2.Text = "";
+                        UI_FindElipse.Instance.linkControl_pose.Text = "";
                     }
                     else
                     {
@@ -249,7 +249,7 @@ namespace ZenviNo
                         UI_FindElipse.Instance.cbx_edgeSelect.SelectedIndex = 2;
                         break;
                 }
-                UI_FindElipse.Instance.numericUpDown1.Value = this.minScore;                  //卡尺分数
+                UI_FindElipse.Instance.tbx_minScore.Value = this.minScore;                  //卡尺分数
                 UI_FindElipse.Instance.tbx_ringRadiusLength.Value = this.ringRadiusLength;    //长度1
                 UI_FindElipse.Instance.tbx_threshold.Value = this.threshold;                  //对比度
                 UI_FindElipse.Instance.tbx_caliperNum.Value = this.cliperNum;                 //卡尺数量
@@ -266,12 +266,12 @@ namespace ZenviNo
                 UI_FindElipse.Instance.ckb_displayCaliper.Checked = this.displayCaliper;      //显示卡尺
                 UI_FindElipse.Instance.ckb_displayFeature.Checked = this.displayFeature;
                 UI_FindElipse.Instance.ckb_displayCircle.Checked = this.displayCircle;
-                UI_FindElipse.Instance.checkBox1.Checked = this.displayCircleCenter;
+                UI_FindElipse.Instance.ckb_displayCircleCenter.Checked = this.displayCircleCenter;
 
 
-                UI_FindElipse.Instance.numericUpDown2.Value = this.caliperWidth;         //长度2
+                UI_FindElipse.Instance.tbx_caliperWidth.Value = this.caliperWidth;         //长度2
                 UI_FindElipse.Instance.iterations.Value = this.iterations;               //迭代次数
-                UI_FindElipse.Instance.textBox2.Value = this.ignoreNum;                  //忽略点数
+                UI_FindElipse.Instance.tbx_ignoreNum.Value = this.ignoreNum;                  //忽略点数
             }
             catch(Exception e)
             {
@@ -832,11 +832,11 @@ namespace ZenviNo
                 }
                 if(circleresult.Count != 0)
                 {
-                    UI_FindElipse.Instance.cNumeric1.Value = Math.Round(circleresult[0], 5).ToString();          //圆心X
-                    UI_FindElipse.Instance.cNumeric2.Value = Math.Round(circleresult[1], 5).ToString();          //圆心Y
-                    UI_FindElipse.Instance.cNumeric3.Value = Math.Round(circleresult[2], 5).ToString();          //角度
-                    UI_FindElipse.Instance.cNumeric4.Value = Math.Round(circleresult[3], 5).ToString();          //长度1
-                    UI_FindElipse.Instance.cNumeric5.Value = Math.Round(circleresult[4], 5).ToString();          //长度2
+                    UI_FindElipse.Instance.cNumeric_centerX.Value = Math.Round(circleresult[0], 5).ToString();          //圆心X
+                    UI_FindElipse.Instance.cNumeric_centerY.Value = Math.Round(circleresult[1], 5).ToString();          //圆心Y
+                    UI_FindElipse.Instance.cNumeric_angle.Value = Math.Round(circleresult[2], 5).ToString();          //角度
+                    UI_FindElipse.Instance.cNumeric_length1.Value = Math.Round(circleresult[3], 5).ToString();          //长度1
+                    UI_FindElipse.Instance.cNumeric_length2.Value = Math.Round(circleresult[4], 5).ToString();          //长度2
                     AddOutPutParam("圆心X", DataType.double0.ToString(), Math.Round(circleresult[0], 5));        //圆心X
                     AddOutPutParam("圆心Y", DataType.double0.ToString(), Math.Round(circleresult[1], 5));        //圆心Y
                     AddOutPutParam("角度", DataType.double0.ToString(), Math.Round(circleresult[2], 5));         //角度

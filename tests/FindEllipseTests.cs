@@ -82,11 +82,11 @@ namespace Tests
             UI_Tool.M_instance.EditTool();
             UI_FindElipse editor = UI_FindElipse.Instance;
             Assert.True(editor.Visible);
-            Assert.Equal(0.5, editor.numericUpDown1.Value);
+            Assert.Equal(0.5, editor.tbx_minScore.Value);
             Assert.Equal(20, editor.tbx_threshold.Value);
             Assert.Equal(0, editor.cbx_polarity.SelectedIndex);
             Assert.Equal(0, editor.cbx_edgeSelect.SelectedIndex);
-            Assert.Equal(2, editor.textBox2.Value);
+            Assert.Equal(2, editor.tbx_ignoreNum.Value);
         }
 
         [Fact]
@@ -112,7 +112,7 @@ namespace Tests
             Click(UI_FindElipse.Instance, "运行");
             UI_FindElipse editor = UI_FindElipse.Instance;
             double[] expected = { 152, 203, 0, 95, 76 };
-            string[] values = { editor.cNumeric1.Value, editor.cNumeric2.Value, editor.cNumeric3.Value, editor.cNumeric4.Value, editor.cNumeric5.Value };
+            string[] values = { editor.cNumeric_centerX.Value, editor.cNumeric_centerY.Value, editor.cNumeric_angle.Value, editor.cNumeric_length1.Value, editor.cNumeric_length2.Value };
             for (int i = 0; i < 5; i++) Assert.InRange(double.Parse(values[i]), expected[i] - 1, expected[i] + 1);
             Assert.Equal(double.Parse(values[0]), (double)Output("椭圆测量1.圆心X"));
             Assert.Equal(true, Output("椭圆测量1.模块运行状态"));

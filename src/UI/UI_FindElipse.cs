@@ -18,13 +18,13 @@ namespace ZenviNo.UI
         internal FindEllipse tool;
         private readonly TableLayoutPanel panel = new TableLayoutPanel { Dock = DockStyle.Left, Width = 260, ColumnCount = 2, AutoScroll = true };
         public HWindow_Final hWindow_Final1 = new HWindow_Final { Dock = DockStyle.Fill };
-        public LinkControl linkControls1 = new LinkControl { DataType = DataType.HImage };
-        public LinkControl linkControls2 = new LinkControl { DataType = DataType.XYU };
+        public LinkControl linkControl_image = new LinkControl { DataType = DataType.HImage };
+        public LinkControl linkControl_pose = new LinkControl { DataType = DataType.XYU };
         public ComboBox cbx_polarity = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
         public ComboBox cbx_edgeSelect = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
-        public DoubleUpDown numericUpDown1, tbx_ringRadiusLength, tbx_threshold, tbx_caliperNum, numericUpDown2, iterations, textBox2;
-        public CheckBox ckb_displayCaliper, ckb_displayFeature, ckb_displayCircle, checkBox1;
-        public CNumeric cNumeric1, cNumeric2, cNumeric3, cNumeric4, cNumeric5;
+        public DoubleUpDown tbx_minScore, tbx_ringRadiusLength, tbx_threshold, tbx_caliperNum, tbx_caliperWidth, iterations, tbx_ignoreNum;
+        public CheckBox ckb_displayCaliper, ckb_displayFeature, ckb_displayCircle, ckb_displayCircleCenter;
+        public CNumeric cNumeric_centerX, cNumeric_centerY, cNumeric_angle, cNumeric_length1, cNumeric_length2;
 
         public UI_FindElipse()
         {
@@ -33,23 +33,23 @@ namespace ZenviNo.UI
             this.Size = new Size(1000, 760);
             this.Controls.Add(this.hWindow_Final1);
             this.Controls.Add(this.panel);
-            this.Add("输入图像", this.linkControls1).SelectionChangeCommitted += (s, e) => this.Link(t => t.Linkstring = (string)this.linkControls1.SelectedItem);
-            this.Add("参考位姿", this.linkControls2).SelectionChangeCommitted += (s, e) => this.Link(t => t.Linkstring0 = (string)this.linkControls2.SelectedItem);
+            this.Add("输入图像", this.linkControl_image).SelectionChangeCommitted += (s, e) => this.Link(t => t.Linkstring = (string)this.linkControl_image.SelectedItem);
+            this.Add("参考位姿", this.linkControl_pose).SelectionChangeCommitted += (s, e) => this.Link(t => t.Linkstring0 = (string)this.linkControl_pose.SelectedItem);
             this.cbx_polarity.Items.AddRange(new object[] { "negative", "positive" });
             this.Add("极性", this.cbx_polarity).SelectedIndexChanged += (s, e) => this.Edit(t => t.polarity = this.cbx_polarity.SelectedIndex == 0 ? "negative" : "positive");
             this.cbx_edgeSelect.Items.AddRange(new object[] { "first", "last", "all" });
             this.Add("边缘选择", this.cbx_edgeSelect).SelectedIndexChanged += (s, e) => this.Edit(t => t.edgeSelect = (string)this.cbx_edgeSelect.SelectedItem);
-            this.numericUpDown1 = this.Number("卡尺分数", 1, 2, (t, v) => t.minScore = v);
+            this.tbx_minScore = this.Number("卡尺分数", 1, 2, (t, v) => t.minScore = v);
             this.tbx_ringRadiusLength = this.Number("长度1", 1000, 0, (t, v) => t.ringRadiusLength = (int)v);
             this.tbx_threshold = this.Number("对比度", 255, 0, (t, v) => t.threshold = (int)v);
             this.tbx_caliperNum = this.Number("卡尺数量", 1000, 0, (t, v) => t.cliperNum = (int)v);
-            this.numericUpDown2 = this.Number("长度2", 1000, 0, (t, v) => t.caliperWidth = (int)v);
+            this.tbx_caliperWidth = this.Number("长度2", 1000, 0, (t, v) => t.caliperWidth = (int)v);
             this.iterations = this.Number("迭代次数", 100000, 0, (t, v) => t.iterations = (int)v);
-            this.textBox2 = this.Number("忽略点数", 1000, 0, (t, v) => t.ignoreNum = (int)v);
+            this.tbx_ignoreNum = this.Number("忽略点数", 1000, 0, (t, v) => t.ignoreNum = (int)v);
             this.ckb_displayCaliper = this.Check("显示卡尺", (t, v) => t.displayCaliper = v);
             this.ckb_displayFeature = this.Check("显示边缘点", (t, v) => t.displayFeature = v);
             this.ckb_displayCircle = this.Check("显示椭圆", (t, v) => t.displayCircle = v);
-            this.checkBox1 = this.Check("显示圆心", (t, v) => t.displayCircleCenter = v);
+            this.ckb_displayCircleCenter = this.Check("显示圆心", (t, v) => t.displayCircleCenter = v);
             this.AddButton("运行", () =>
             {
                 this.tool.Runtool = true;
@@ -62,11 +62,11 @@ namespace ZenviNo.UI
                 this.tool.ShowContour(true);
             });
             this.AddButton("设为模板", () => this.tool.SetTemplate());
-            this.cNumeric1 = this.Add("圆心X", new CNumeric());
-            this.cNumeric2 = this.Add("圆心Y", new CNumeric());
-            this.cNumeric3 = this.Add("角度", new CNumeric());
-            this.cNumeric4 = this.Add("长度1", new CNumeric());
-            this.cNumeric5 = this.Add("长度2", new CNumeric());
+            this.cNumeric_centerX = this.Add("圆心X", new CNumeric());
+            this.cNumeric_centerY = this.Add("圆心Y", new CNumeric());
+            this.cNumeric_angle = this.Add("角度", new CNumeric());
+            this.cNumeric_length1 = this.Add("长度1", new CNumeric());
+            this.cNumeric_length2 = this.Add("长度2", new CNumeric());
             this.Add("", new Label());
             this.hWindow_Final1.MouseUp += (s, e) => this.Edit(t => { });
         }

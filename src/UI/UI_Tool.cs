@@ -82,8 +82,8 @@ namespace ZenviNo.UI
             FindEllipse tool = (FindEllipse)this.Job.tools[this.toolList.SelectedIndex];
             UI_FindElipse editor = UI_FindElipse.Instance;
             editor.tool = tool;
-            editor.linkControls1.Text = tool.Linkstring;
-            editor.linkControls2.Text = tool.Linkstring0;
+            editor.linkControl_image.Text = tool.Linkstring;
+            editor.linkControl_pose.Text = tool.Linkstring0;
             editor.Show();
             tool.GetImage();
             tool.LoadForm();
