@@ -59,9 +59,9 @@ namespace ZenviNo
         internal XYU L_result1 = new XYU();
         internal XYU point1 = new XYU();
         [NonSerialized]
-        object sender = new object();
+        object linkedImage = new object();
         [NonSerialized]
-        object sender1 = new object();
+        object linkedPose = new object();
         internal List<XYU> templatePose = new List<XYU>(); 
 
         public FindEllipse()
@@ -104,15 +104,15 @@ namespace ZenviNo
                 }
                 if (Linkstring != null)
                 {
-                    this.sender = this.unitCell.GetOutPutParamByName(Linkstring, UI_FindElipse.Instance.linkControl_image.DataType);
-                    this.Image = (HImage)sender;
+                    this.linkedImage = this.unitCell.GetOutPutParamByName(Linkstring, UI_FindElipse.Instance.linkControl_image.DataType);
+                    this.Image = (HImage)linkedImage;
                 }
                 if (Linkstring0 != null)
                 {
-                    this.sender1 = this.unitCell.GetOutPutParamByName(Linkstring0, UI_FindElipse.Instance.linkControl_pose.DataType);
+                    this.linkedPose = this.unitCell.GetOutPutParamByName(Linkstring0, UI_FindElipse.Instance.linkControl_pose.DataType);
                     // A link that no longer resolves is dropped and its text cleared, so later
                     // calls stop looking it up.
-                    if(sender1 == null)
+                    if(linkedPose == null)
                     {
                         UI_Out.M_instance.Output("链接模块不存在",Color.Red);
                         Linkstring0 = null;
@@ -125,7 +125,7 @@ namespace ZenviNo
                             // The linked output may be either a list of poses or a single pose; a
                             // failed list cast falls through to the catch below, which reads it as
                             // a list of one XYU. Only the first pose of a list is used.
-                            this.L_result0 = (List<XYU>)sender1;
+                            this.L_result0 = (List<XYU>)linkedPose;
                             if (this.L_result0.Count > 0)
                             {
                                 point1.Point.X = L_result0[0].Point.X;
@@ -135,7 +135,7 @@ namespace ZenviNo
                         }
                         catch
                         {
-                            this.L_result1 = (XYU)sender1;
+                            this.L_result1 = (XYU)linkedPose;
                             this.L_result0 = new List<XYU> { this.L_result1 };
                             point1.Point.X = this.L_result1.Point.X;
                             point1.Point.Y = this.L_result1.Point.Y;
@@ -568,19 +568,19 @@ namespace ZenviNo
                             if (displayCircleCenter)
                             {
                                 //根据中心框架绘画十字
-                                HXLDCont x = new HXLDCont();
+                                HXLDCont centerCross = new HXLDCont();
                                 HOperatorSet.GetPart(UI_FindElipse.Instance.hWindow_Final1.getHWindowControl().HalconWindow, out HTuple Row1_image, out HTuple Column1_image, out HTuple Row2_image, out HTuple Column2_image);
                                 // The centre cross uses a divisor of 20, so it is larger than the
                                 // edge-point crosses. With 900 visible rows it is 900 / 20 + 1 =
                                 // 46 pixels.
-                                x.GenCrossContourXld(point.X, point.Y, (Row2_image - Row1_image) / 20.0 + 1, 0);//生成十字
-                                HXLD xl = new HXLD(x);//转换为其他格式
+                                centerCross.GenCrossContourXld(point.X, point.Y, (Row2_image - Row1_image) / 20.0 + 1, 0);//生成十字
+                                HXLD xl = new HXLD(centerCross);//转换为其他格式
                                 List<HXLD> hXLDs = new List<HXLD>();
                                 hXLDs.Add(xl);
                                 this.AddOutPutParam("结果椭圆心", DataType.HXLD.ToString(), hXLDs);
                                 if (Runtool)
                                 {
-                                    UI_FindElipse.Instance.hWindow_Final1.DispObj(x, jobName == "查找大圆" ? "red" : "green");
+                                    UI_FindElipse.Instance.hWindow_Final1.DispObj(centerCross, jobName == "查找大圆" ? "red" : "green");
                                 }
                                 else
                                 {
@@ -588,7 +588,7 @@ namespace ZenviNo
                                     {
                                         if (!Operatoolrun)
                                         {
-                                            this.GetImageWindowControl().hwc_imageWindow.DispObj(x, jobName == "查找大圆" ? "red" : "green");
+                                            this.GetImageWindowControl().hwc_imageWindow.DispObj(centerCross, jobName == "查找大圆" ? "red" : "green");
 
                                         }
                                     }
