@@ -89,9 +89,6 @@ namespace ZenviNo
             point.Point.X = 0;
             point.Point.Y = 0;
             this.templatePose.Add(point);
-
-            HRegion hRegion = new HRegion();
-            hRegion.GenCircle(50, 50, 30);
         }
 
         public void GetImage()
@@ -179,13 +176,13 @@ namespace ZenviNo
         {
             try
             {
-                HTuple hv_Row = new HTuple();
-                HTuple hv_Column = new HTuple();
-                HTuple hv_Radius1 = new HTuple();
-                HTuple hv_Radius2 = new HTuple();
+                HTuple hv_Row;
+                HTuple hv_Column;
+                HTuple hv_Radius1;
+                HTuple hv_Radius2;
                 if (this.L_result0.Count != 0)
                 {
-                    HTuple hv_HomMat2D = null; HTuple hv_Qx = null; HTuple hv_Qy = null;
+                    HTuple hv_HomMat2D = null;
 
                     // Builds a rigid transform that carries the stored template pose onto the
                     // current reference pose, then moves the drawn ellipse centre with it. Only
@@ -194,16 +191,14 @@ namespace ZenviNo
                     HOperatorSet.VectorAngleToRigid(templatePose[0].Point.X, templatePose[0].Point.Y, templatePose[0].U, point1.Point.X, point1.Point.Y, point1.U, out hv_HomMat2D);
                     // getModelData entries 0 and 1 hold the centre, 3 and 4 the two radii; entry 2
                     // is not read here.
-                    HOperatorSet.AffineTransPixel(hv_HomMat2D, (HTuple)this.L_regions[0].getModelData()[0], (HTuple)this.L_regions[0].getModelData()[1], out hv_Qx, out hv_Qy);
-                    hv_Row = hv_Qx;
-                    hv_Column = hv_Qy;
+                    HOperatorSet.AffineTransPixel(hv_HomMat2D, this.L_regions[0].getModelData()[0], this.L_regions[0].getModelData()[1], out hv_Row, out hv_Column);
                     hv_Radius1 = this.L_regions[0].getModelData()[3].D;
                     hv_Radius2 = this.L_regions[0].getModelData()[4].D;
                 }
                 else
                 {
-                    hv_Row = (HTuple)this.L_regions[0].getModelData()[0];
-                    hv_Column = (HTuple)this.L_regions[0].getModelData()[1];
+                    hv_Row = this.L_regions[0].getModelData()[0];
+                    hv_Column = this.L_regions[0].getModelData()[1];
                     hv_Radius1 = this.L_regions[0].getModelData()[3].D;
                     hv_Radius2 = this.L_regions[0].getModelData()[4].D;
                 }
@@ -288,7 +283,6 @@ namespace ZenviNo
         {
             try
             {
-                HXLDCont hXLDCont = new HXLDCont();
                 if (this.Image == null)
                 {
                     return ;
@@ -306,11 +300,11 @@ namespace ZenviNo
                         HTuple hv_HomMat2D = null; HTuple hv_Qx = null; HTuple hv_Qy = null;
 
                         HOperatorSet.VectorAngleToRigid(templatePose[0].Point.X, templatePose[0].Point.Y, templatePose[0].U, point1.Point.X, point1.Point.Y, point1.U, out hv_HomMat2D);
-                        HOperatorSet.AffineTransPixel(hv_HomMat2D, (HTuple)this.L_regions[0].getModelData()[0], (HTuple)this.L_regions[0].getModelData()[1], out hv_Qx, out hv_Qy);
+                        HOperatorSet.AffineTransPixel(hv_HomMat2D, this.L_regions[0].getModelData()[0], this.L_regions[0].getModelData()[1], out hv_Qx, out hv_Qy);
                         newExpecCircleRow.Add(hv_Qx);
                         newExpectCircleCol.Add(hv_Qy);
-                        newExpectCircleRadius1.Add((HTuple)this.L_regions[0].getModelData()[3].D);
-                        newExpectCircleRadius2.Add((HTuple)this.L_regions[0].getModelData()[4].D);
+                        newExpectCircleRadius1.Add(this.L_regions[0].getModelData()[3].D);
+                        newExpectCircleRadius2.Add(this.L_regions[0].getModelData()[4].D);
                     }
                     else
                     {
@@ -318,10 +312,10 @@ namespace ZenviNo
                         this.newExpectCircleCol.Clear();
                         this.newExpectCircleRadius1.Clear();
                         this.newExpectCircleRadius2.Clear();
-                        newExpecCircleRow.Add((HTuple)this.L_regions[0].getModelData()[0]);
-                        newExpectCircleCol.Add((HTuple)this.L_regions[0].getModelData()[1]);
-                        newExpectCircleRadius1.Add((HTuple)this.L_regions[0].getModelData()[3].D);
-                        newExpectCircleRadius2.Add((HTuple)this.L_regions[0].getModelData()[4].D);
+                        newExpecCircleRow.Add(this.L_regions[0].getModelData()[0]);
+                        newExpectCircleCol.Add(this.L_regions[0].getModelData()[1]);
+                        newExpectCircleRadius1.Add(this.L_regions[0].getModelData()[3].D);
+                        newExpectCircleRadius2.Add(this.L_regions[0].getModelData()[4].D);
 
                     }
                 }
@@ -331,10 +325,10 @@ namespace ZenviNo
                     this.newExpectCircleCol.Clear();
                     this.newExpectCircleRadius1.Clear();
                     this.newExpectCircleRadius2.Clear();
-                    newExpecCircleRow.Add((HTuple)this.L_regions[0].getModelData()[0]);
-                    newExpectCircleCol.Add((HTuple)this.L_regions[0].getModelData()[1]);
-                    newExpectCircleRadius1.Add((HTuple)this.L_regions[0].getModelData()[3].D);
-                    newExpectCircleRadius2.Add((HTuple)this.L_regions[0].getModelData()[4].D);
+                    newExpecCircleRow.Add(this.L_regions[0].getModelData()[0]);
+                    newExpectCircleCol.Add(this.L_regions[0].getModelData()[1]);
+                    newExpectCircleRadius1.Add(this.L_regions[0].getModelData()[3].D);
+                    newExpectCircleRadius2.Add(this.L_regions[0].getModelData()[4].D);
                 }
                 HMetrologyModel hMetrologyModel = new HMetrologyModel();
                 hMetrologyModel.CreateMetrologyModel();
@@ -359,10 +353,8 @@ namespace ZenviNo
                 if (this.final_region != null && this.final_region.IsInitialized())
                 {
                     HImage ho_ImageReduced;
-                    HTuple width2, height2;
-                    this.Image.GetImageSize(out width2, out height2);
                     HRegion hRegion = new HRegion();
-                    hRegion.GenRectangle1(0, 0, height2, width2);
+                    hRegion.GenRectangle1(0, 0, height, width);
                     // The measuring image is the whole frame minus final_region, so edges inside
                     // the drawn mask are not measured.
                     hRegion = hRegion.Difference(final_region);
@@ -373,7 +365,7 @@ namespace ZenviNo
                 {
                     hMetrologyModel.ApplyMetrologyModel(this.Image);
                 }
-                hXLDCont = hMetrologyModel.GetMetrologyObjectMeasures("all", "all", out HTuple row, out HTuple column);
+                HXLDCont hXLDCont = hMetrologyModel.GetMetrologyObjectMeasures("all", "all", out HTuple row, out HTuple column);
                 UI_FindElipse.Instance.hWindow_Final1.getHWindowControl().HalconWindow.ClearWindow();
 
                 UI_FindElipse.Instance.hWindow_Final1.HobjectToHimage(this.Image);
@@ -385,7 +377,6 @@ namespace ZenviNo
 
                 if (this.displayFeature)
                 {
-                    hXLDCont = hMetrologyModel.GetMetrologyObjectMeasures("all", "all", out HTuple Row1, out HTuple Column1);
                     HXLDCont hXLDCont2 = new HXLDCont();
                     HOperatorSet.GetPart(UI_FindElipse.Instance.hWindow_Final1.getHWindowControl().HalconWindow, out HTuple Row1_image, out HTuple Column1_image, out HTuple Row2_image, out HTuple Column2_image);
                     // Cross size follows the visible height of the window. With 900 rows on screen
@@ -394,8 +385,7 @@ namespace ZenviNo
                     UI_FindElipse.Instance.hWindow_Final1.DispObj(hXLDCont2, "orange");
                 }
 
-                HXLDCont modelContours = new HXLDCont();
-                modelContours = hMetrologyModel.GetMetrologyObjectResultContour("all", "all", 1.5);
+                HXLDCont modelContours = hMetrologyModel.GetMetrologyObjectResultContour("all", "all", 1.5);
                 UI_FindElipse.Instance.hWindow_Final1.DispObj(modelContours, "green");
                 // Frees the HALCON model handle; a new model is built on every call.
                 hMetrologyModel.ClearMetrologyModel();
@@ -465,19 +455,19 @@ namespace ZenviNo
                         HTuple hv_HomMat2D = null; HTuple hv_Qx = null; HTuple hv_Qy = null;
 
                         HOperatorSet.VectorAngleToRigid(templatePose[0].Point.X, templatePose[0].Point.Y, templatePose[0].U, point1.Point.X, point1.Point.Y, point1.U, out hv_HomMat2D);
-                        HOperatorSet.AffineTransPixel(hv_HomMat2D, (HTuple)this.L_regions[0].getModelData()[0], (HTuple)this.L_regions[0].getModelData()[1], out hv_Qx, out hv_Qy);
+                        HOperatorSet.AffineTransPixel(hv_HomMat2D, this.L_regions[0].getModelData()[0], this.L_regions[0].getModelData()[1], out hv_Qx, out hv_Qy);
                         newExpecCircleRow.Add(hv_Qx);
                         newExpectCircleCol.Add(hv_Qy);
-                        newExpectCircleRadius1.Add((HTuple)this.L_regions[0].getModelData()[3].D);
-                        newExpectCircleRadius2.Add((HTuple)this.L_regions[0].getModelData()[4].D);
+                        newExpectCircleRadius1.Add(this.L_regions[0].getModelData()[3].D);
+                        newExpectCircleRadius2.Add(this.L_regions[0].getModelData()[4].D);
                     }
                 }
                 else
                 {
-                    newExpecCircleRow.Add((HTuple)this.L_regions[0].getModelData()[0]);
-                    newExpectCircleCol.Add((HTuple)this.L_regions[0].getModelData()[1]);
-                    newExpectCircleRadius1.Add((HTuple)this.L_regions[0].getModelData()[3].D);
-                    newExpectCircleRadius2.Add((HTuple)this.L_regions[0].getModelData()[4].D);
+                    newExpecCircleRow.Add(this.L_regions[0].getModelData()[0]);
+                    newExpectCircleCol.Add(this.L_regions[0].getModelData()[1]);
+                    newExpectCircleRadius1.Add(this.L_regions[0].getModelData()[3].D);
+                    newExpectCircleRadius2.Add(this.L_regions[0].getModelData()[4].D);
                 }
                 this.circleCenter.Clear();
                 this.circleresult.Clear();
@@ -506,10 +496,8 @@ namespace ZenviNo
                     if (this.final_region != null && this.final_region.IsInitialized())
                     {
                         HImage ho_ImageReduced;
-                        HTuple width3, height3;
-                        this.Image.GetImageSize(out width3, out height3);
                         HRegion hRegion = new HRegion();
-                        hRegion.GenRectangle1(0, 0, height3, width3);
+                        hRegion.GenRectangle1(0, 0, height, width);
                         hRegion = hRegion.Difference(final_region);
                         ho_ImageReduced = Image.ReduceDomain(hRegion);
                         hMetrologyModel.ApplyMetrologyModel(ho_ImageReduced);
@@ -539,12 +527,11 @@ namespace ZenviNo
                         }
 
                     }
-                    HXLDCont modelContours = new HXLDCont();
                     // For an ellipse, "all_param" returns row, column, phi, radius1, radius2.
                     // Fewer than five values means no ellipse was fitted, and no result values
                     // are then published.
                     HTuple results = hMetrologyModel.GetMetrologyObjectResult("all", "all", "result_type", "all_param");
-                    modelContours = hMetrologyModel.GetMetrologyObjectResultContour("all", "all", 1.5);
+                    HXLDCont modelContours = hMetrologyModel.GetMetrologyObjectResultContour("all", "all", 1.5);
                     // With ignoreNum at 0 the fitted ellipse is used as it is. Otherwise the
                     // measured edge points are ranked by their distance to the fit, and the
                     // farthest ones are set apart.
@@ -716,8 +703,8 @@ namespace ZenviNo
                             // fitted contour; that distance is the ranking key.
                             HOperatorSet.DistancePc(modelContours, rows[j], cols[j], out HTuple distance, out HTuple distance2);
                             EdgePoint point = new EdgePoint();
-                            point.row = (double)rows[j];
-                            point.col = (double)cols[j];
+                            point.row = rows[j];
+                            point.col = cols[j];
                             point.distance = distance.D;
 
                             points.Add(point);
@@ -742,15 +729,10 @@ namespace ZenviNo
                         // than the point count gives a negative array size and throws.
                         double[] row = new double[points.Count - this.ignoreNum];
                         double[] col = new double[points.Count - this.ignoreNum];
-                        List<PointF> arrPoint = new List<PointF>();
                         for (int p = 0; p < points.Count - this.ignoreNum; p++)
                         {
-                            PointF point = new PointF();
-                            point.X = (float)points[p].row;
-                            point.Y = (float)points[p].col;
                             row[p] = (float)points[p].row;
                             col[p] = (float)points[p].col;
-                            arrPoint.Add(point);
                         }
                         HXLDCont keptContour = new HXLDCont();
                         keptContour.GenContourPolygonXld(new HTuple(row), new HTuple(col));
