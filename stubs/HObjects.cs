@@ -93,8 +93,6 @@ namespace HalconDotNet
 
         public bool IsInitialized() => runs != null;
 
-        public void GenCircle(HTuple row, HTuple column, HTuple radius) => GenEllipse(row, column, 0, radius, radius);
-
         public void GenEllipse(HTuple row, HTuple column, HTuple phi, HTuple radius1, HTuple radius2)
         {
             runs = null;

@@ -227,7 +227,7 @@ namespace Tests
             tool.L_regions[0].row += 3;
             tool.threshold = 60;
             tool.edgeSelect = "last";
-            tool.final_region.GenCircle(152, 298, 12);
+            tool.final_region.GenEllipse(152, 298, 0, 12, 12);
             tool.Linkstring0 = "位姿";
             tool.GetImage();
             tool.SetTemplate();
