@@ -265,7 +265,7 @@ namespace ZenviNo
 
 
                 UI_FindElipse.Instance.tbx_caliperWidth.Value = this.caliperWidth;         //长度2
-                UI_FindElipse.Instance.iterations.Value = this.iterations;               //迭代次数
+                UI_FindElipse.Instance.tbx_iterations.Value = this.iterations;               //迭代次数
                 UI_FindElipse.Instance.tbx_ignoreNum.Value = this.ignoreNum;                  //忽略点数
             }
             catch(Exception e)

@@ -22,7 +22,7 @@ namespace ZenviNo.UI
         public LinkControl linkControl_pose = new LinkControl { DataType = DataType.XYU };
         public ComboBox cbx_polarity = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
         public ComboBox cbx_edgeSelect = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
-        public DoubleUpDown tbx_minScore, tbx_ringRadiusLength, tbx_threshold, tbx_caliperNum, tbx_caliperWidth, iterations, tbx_ignoreNum;
+        public DoubleUpDown tbx_minScore, tbx_ringRadiusLength, tbx_threshold, tbx_caliperNum, tbx_caliperWidth, tbx_iterations, tbx_ignoreNum;
         public CheckBox ckb_displayCaliper, ckb_displayFeature, ckb_displayCircle, ckb_displayCircleCenter;
         public CNumeric cNumeric_centerX, cNumeric_centerY, cNumeric_angle, cNumeric_length1, cNumeric_length2;
 
@@ -44,7 +44,7 @@ namespace ZenviNo.UI
             this.tbx_threshold = this.Number("对比度", 255, 0, (t, v) => t.threshold = (int)v);
             this.tbx_caliperNum = this.Number("卡尺数量", 1000, 0, (t, v) => t.cliperNum = (int)v);
             this.tbx_caliperWidth = this.Number("长度2", 1000, 0, (t, v) => t.caliperWidth = (int)v);
-            this.iterations = this.Number("迭代次数", 100000, 0, (t, v) => t.iterations = (int)v);
+            this.tbx_iterations = this.Number("迭代次数", 100000, 0, (t, v) => t.iterations = (int)v);
             this.tbx_ignoreNum = this.Number("忽略点数", 1000, 0, (t, v) => t.ignoreNum = (int)v);
             this.ckb_displayCaliper = this.Check("显示卡尺", (t, v) => t.displayCaliper = v);
             this.ckb_displayFeature = this.Check("显示边缘点", (t, v) => t.displayFeature = v);
